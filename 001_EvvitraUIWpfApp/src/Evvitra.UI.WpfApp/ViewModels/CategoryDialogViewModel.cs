@@ -1,0 +1,10 @@
+namespace Evvitra.UI.WpfApp.ViewModels;
+
+/// <summary>
+/// Dual mode: New/Edit.
+/// </summary>
+public enum CategoryFormMode
+{
+    New,
+    Edit
+}

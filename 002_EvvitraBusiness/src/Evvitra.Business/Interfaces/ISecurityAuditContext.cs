@@ -1,0 +1,6 @@
+namespace Evvitra.Modules.Audit.Application;
+
+public interface ISecurityAuditContext
+{
+    SecurityAuditContextSnapshot Current { get; }
+}

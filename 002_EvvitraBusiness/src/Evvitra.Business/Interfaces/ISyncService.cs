@@ -1,0 +1,10 @@
+using Evvitra.Data.Models.DTOs;
+
+namespace Evvitra.Business.Interfaces.Services;
+
+public interface ISyncService
+{
+    Task<(int customers, int products)> SyncCatalogAsync(CancellationToken cancellationToken = default);
+    Task<int> UploadPendingSalesAsync(CancellationToken cancellationToken = default);
+    Task<SyncSummaryDto> SyncAllAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,6 @@
+namespace Evvitra.Business.Interfaces.Services;
+
+public interface IUtcClock
+{
+    DateTime UtcNow { get; }
+}

@@ -1,0 +1,6 @@
+namespace Evvitra.Modules.IdentityAccess.Application;
+
+public interface IDeviceContext
+{
+    DeviceIdentity Current { get; }
+}
