@@ -1,11 +1,17 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
 namespace Evvitra.Data.Context.Migrations;
 
+/// <inheritdoc />
+[DbContext(typeof(EvvitraCloudDbContext))]
+[Migration("20260724180942_InitialSchema")]
 public partial class InitialSchema : Migration
 {
+    protected override void Up(MigrationBuilder migrationBuilder) => EvvitraSchema.CreateInitialSchema(migrationBuilder);
+
     protected override void Down(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.DropTable(name: "audit_logs", schema: "tenants");

@@ -23,5 +23,10 @@ public class EvvitraCloudDbContext : EvvitraDbContextBase
     private void ConfigurePostgreSqlSpecifics(ModelBuilder modelBuilder)
     {
         // Configuraciones específicas de PostgreSQL para SaaS
+        foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(entity => entity.GetProperties())
+                     .Where(property => property.ClrType == typeof(DateTime) || property.ClrType == typeof(DateTime?)))
+        {
+            property.SetValueConverter(UtcDateTimeConverter);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Evvitra.Business.Interfaces.Services;
 using Evvitra.Data.Entities;
 using Evvitra.Data.Entities.Base;
@@ -19,6 +20,11 @@ public abstract class EvvitraDbContextBase : DbContext
     {
         _tenantContext = tenantContext;
     }
+
+    /// <summary>Las fechas se guardan y se leen siempre como UTC.</summary>
+    protected static ValueConverter<DateTime, DateTime> UtcDateTimeConverter { get; } = new(
+        value => value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value.ToUniversalTime(),
+        value => DateTime.SpecifyKind(value, DateTimeKind.Utc));
 
     public int? CurrentSubscriberId =>
         _explicitTenantScopeActive ? _explicitSubscriberId : _tenantContext?.CurrentSubscriberId;
@@ -180,14 +186,6 @@ public abstract class EvvitraDbContextBase : DbContext
                 var tenantMatchesFilter = Expression.Equal(entitySubscriberId, tenantContextProperty);
 
                 Expression combinedFilter = Expression.AndAlso(subscriberFilter, tenantMatchesFilter);
-
-                var isActiveProperty = clrType.GetProperty("IsActive");
-                if (isActiveProperty != null)
-                {
-                    combinedFilter = Expression.AndAlso(
-                        combinedFilter,
-                        Expression.Property(parameter, isActiveProperty));
-                }
 
                 var lambda = Expression.Lambda(combinedFilter, parameter);
 

@@ -10,5 +10,8 @@ namespace Evvitra.Data.LocalContext.Migrations
     [Migration("20260724180921_InitialSchema")]
     public partial class InitialSchema : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder) =>
+            Evvitra.Data.Context.Migrations.EvvitraSchema.CreateInitialSchema(migrationBuilder);
     }
 }

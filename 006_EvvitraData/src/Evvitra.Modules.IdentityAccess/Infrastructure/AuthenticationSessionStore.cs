@@ -58,13 +58,13 @@ public sealed class AuthenticationSessionStore : IAuthenticationSessionStore
             || replacement.CredentialId == Guid.Empty || string.IsNullOrWhiteSpace(replacement.SecretHash)
             || replacement.SecretHash.Length != 64 || replacement.ExpiresAtUtc > current.AuthenticationSession.ExpiresAtUtc)
             return RefreshRotationResult.Invalid;
-        if (current.ConsumedAtUtc is not null) return RefreshRotationResult.Replay;
+        if (current.ConsumedAtUtc is not null) return RefreshRotationResult.Reused;
         using var tenantScope = _db.BeginExplicitTenantScope(current.SubscriberId);
 
         int consumed = await _db.RefreshCredentials
             .Where(item => item.Id == current.Id && item.SecretHash == expectedSecretHash && item.ConsumedAtUtc == null)
             .ExecuteUpdateAsync(setters => setters.SetProperty(item => item.ConsumedAtUtc, consumedAtUtc), cancellationToken);
-        if (consumed != 1) return RefreshRotationResult.Replay;
+        if (consumed != 1) return RefreshRotationResult.Reused;
 
         var replacementEntity = new RefreshCredential
         {

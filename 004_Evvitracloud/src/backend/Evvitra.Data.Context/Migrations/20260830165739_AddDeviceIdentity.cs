@@ -13,5 +13,7 @@ namespace Evvitra.Data.Context.Migrations
     /// <inheritdoc />
     public partial class AddDeviceIdentity : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder) => EvvitraSchema.CreateDeviceIdentity(migrationBuilder);
     }
 }

@@ -36,6 +36,7 @@ namespace Evvitra.Data.LocalContext
 
                 foreach (var property in dateTimeProperties)
                 {
+                    modelBuilder.Entity(entityType.ClrType).Property(property.Name).HasConversion(UtcDateTimeConverter);
                 }
             }
         }

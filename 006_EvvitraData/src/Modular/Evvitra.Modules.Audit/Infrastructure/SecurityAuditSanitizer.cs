@@ -42,7 +42,7 @@ internal static partial class SecurityAuditSanitizer
         var actorId = Text(context.ActorId, 100);
         switch (context.ActorKind)
         {
-            case SecurityAuditActorKind.AnonymousDeviceBootstrap:
+            case SecurityAuditActorKind.Anonymous:
                 if (actorId is not null || context.SubscriberId is not null
                     || context.BranchId is not null || context.DeviceId is not null)
                 {
@@ -50,10 +50,10 @@ internal static partial class SecurityAuditSanitizer
                 }
 
                 break;
-            case SecurityAuditActorKind.EvvitraAdministrator:
+            case SecurityAuditActorKind.Platform:
                 if (actorId is null) throw InvalidContext();
                 break;
-            case SecurityAuditActorKind.DeviceBrowser:
+            case SecurityAuditActorKind.Device:
                 if (actorId is null || context.SubscriberId is null) throw InvalidContext();
                 break;
             case SecurityAuditActorKind.LocalStoreUser:

@@ -27,10 +27,10 @@ public sealed class DeviceIdentityStore : IDeviceIdentityStore
 
         using var tenantScope = _db.BeginExplicitTenantScope(enrollment.SubscriberId);
         var branchExists = await _db.Branches.AnyAsync(
-            branch => branch.Id == enrollment.BranchId,
+            branch => branch.Id == enrollment.BranchId && branch.IsActive,
             cancellationToken);
         var userExists = await _db.Users.AnyAsync(
-            user => user.Id == enrollment.RequestedByUserId,
+            user => user.Id == enrollment.RequestedByUserId && user.IsActive,
             cancellationToken);
         if (!branchExists || !userExists)
         {
@@ -93,7 +93,7 @@ public sealed class DeviceIdentityStore : IDeviceIdentityStore
         if (!EnrollmentIsActive(enrollment, expectedSecretHash, consumedAtUtc)
             || !NewDeviceIsValid(device, credential, consumedAtUtc))
         {
-            return DeviceRegistrationResult.Rejected;
+            return DeviceRegistrationResult.NotActive;
         }
 
         if (enrollment!.ConsumedAtUtc is not null)
@@ -187,7 +187,7 @@ public sealed class DeviceIdentityStore : IDeviceIdentityStore
         if (!CredentialIsActive(current, expectedSecretHash, rotatedAtUtc)
             || !NewCredentialIsValid(replacement, rotatedAtUtc))
         {
-            return DeviceCredentialRotationResult.Rejected;
+            return DeviceCredentialRotationResult.NotActive;
         }
 
         if (current!.ConsumedAtUtc is not null)

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Evvitra.Data.Abstracts.Repositories;
 using Evvitra.Data.Context;
 using Evvitra.Data.Entities;
+using Evvitra.Data.Enums;
 
 namespace Evvitra.Data.Repositories
 {

@@ -6,7 +6,8 @@ public enum SecurityAuditActorKind
     User = 2,
     Device = 3,
     Platform = 4,
-    System = 5
+    System = 5,
+    LocalStoreUser = 6
 }
 
 public enum SecurityAuditOutcome
@@ -19,9 +20,9 @@ public enum SecurityAuditOutcome
 public sealed record SecurityAuditSubject(
     SecurityAuditActorKind ActorKind,
     string? ActorId,
-    int? SubscriberId,
-    int? BranchId,
-    Guid? DeviceId);
+    int? SubscriberId = null,
+    int? BranchId = null,
+    Guid? DeviceId = null);
 
 public sealed record SecurityAuditContextSnapshot(
     SecurityAuditActorKind ActorKind,
