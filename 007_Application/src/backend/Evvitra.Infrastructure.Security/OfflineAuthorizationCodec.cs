@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Globalization;
 using System.Text.Json;
+using Evvitra.Data.Enums;
 using Evvitra.Modules.IdentityAccess.Application;
 
 namespace Evvitra.Modules.IdentityAccess.Infrastructure;
@@ -65,6 +66,49 @@ public sealed class OfflineAuthorizationCodec : IOfflineAuthorizationCodec
         return stream.WrittenSpan.ToArray();
     }
 
+    public OfflineAuthorizationPayload Decode(ReadOnlySpan<byte> encoded)
+    {
+        if (encoded.IsEmpty || encoded.Length > MaximumPayloadBytes) throw InvalidPayload();
+        try
+        {
+            using var document = JsonDocument.Parse(encoded.ToArray());
+            var root = document.RootElement;
+            EnsureExactProperties(root, PayloadProperties);
+            var proof = root.GetProperty("password_proof");
+            EnsureExactProperties(proof, ProofProperties);
+            var permissions = root.GetProperty("permissions");
+            if (permissions.ValueKind != JsonValueKind.Array) throw InvalidPayload();
+            var payload = new OfflineAuthorizationPayload(
+                RequiredGuid(root, "authorization_id"),
+                RequiredInt(root, "format_version"),
+                RequiredInt(root, "permission_catalog_version"),
+                RequiredUtcDate(root, "issued_at_utc"),
+                RequiredUtcDate(root, "not_before_utc"),
+                RequiredUtcDate(root, "expires_at_utc"),
+                RequiredGuid(root, "device_id"),
+                RequiredInt(root, "subscriber_id"),
+                RequiredInt(root, "branch_id"),
+                RequiredInt(root, "user_id"),
+                RequiredString(root, "username"),
+                Enum.TryParse<UserRole>(RequiredString(root, "role"), false, out var role) ? role : throw InvalidPayload(),
+                permissions.EnumerateArray().Select(item => item.ValueKind == JsonValueKind.String ? item.GetString()! : throw InvalidPayload()).ToArray(),
+                new OfflinePasswordProof(
+                    RequiredString(proof, "kdf"),
+                    RequiredInt(proof, "iterations"),
+                    RequiredString(proof, "encryption"),
+                    RequiredString(proof, "salt"),
+                    RequiredString(proof, "nonce"),
+                    RequiredString(proof, "ciphertext"),
+                    RequiredString(proof, "tag")));
+            if (!encoded.SequenceEqual(Encode(payload))) throw InvalidPayload();
+            return payload;
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or FormatException or KeyNotFoundException or InvalidOperationException)
+        {
+            throw InvalidPayload(exception);
+        }
+    }
+
     private static void EnsureExactProperties(JsonElement element, IReadOnlyCollection<string> expected)
     {
         if (element.ValueKind != JsonValueKind.Object) throw InvalidPayload();
@@ -77,6 +121,12 @@ public sealed class OfflineAuthorizationCodec : IOfflineAuthorizationCodec
         var value = element.GetProperty(name);
         var result = value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         return string.IsNullOrEmpty(result) ? throw InvalidPayload() : result;
+    }
+
+    private static int RequiredInt(JsonElement element, string name)
+    {
+        var value = element.GetProperty(name);
+        return value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var result) ? result : throw InvalidPayload();
     }
 
     private static Guid RequiredGuid(JsonElement element, string name) =>

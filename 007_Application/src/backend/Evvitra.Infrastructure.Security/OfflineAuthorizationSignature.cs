@@ -93,6 +93,29 @@ public sealed class EcdsaOfflineAuthorizationVerifier : IOfflineAuthorizationVer
         catch { foreach (var key in keys.Values) key.Dispose(); throw; }
     }
 
+    public bool TryVerify(OfflineAuthorizationEnvelope envelope, out OfflineAuthorizationPayload? payload)
+    {
+        payload = null;
+        if (envelope?.KeyId is not { } keyId || !_publicKeys.TryGetValue(keyId, out var key)
+            || !string.Equals(envelope.Algorithm, "ECDSA-P256-SHA256", StringComparison.Ordinal)) return false;
+        try
+        {
+            var encoded = Base64Url.Decode(envelope.Payload, maximumLength: OfflineAuthorizationCodec.MaximumPayloadBytes);
+            var signature = Base64Url.Decode(envelope.Signature, 64);
+            var signingInput = SigningInput.Create(encoded);
+            bool valid;
+            lock (_sync) valid = key.VerifyData(signingInput, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+            if (!valid) return false;
+            payload = _codec.Decode(encoded);
+            return true;
+        }
+        catch (Exception exception) when (exception is FormatException or CryptographicException or InvalidOperationException or ArgumentException)
+        {
+            payload = null;
+            return false;
+        }
+    }
+
     public void Dispose()
     {
         foreach (var key in _publicKeys.Values) key.Dispose();

@@ -28,15 +28,15 @@ public sealed class HttpSecurityAuditContext(IHttpContextAccessor httpContextAcc
                 : null;
             var actorKind = principalType switch
             {
-                "tenant" => SecurityAuditActorKind.Tenant,
+                "tenant" => SecurityAuditActorKind.User,
                 "platform" => SecurityAuditActorKind.Platform,
                 "device" => SecurityAuditActorKind.Device,
-                _ => SecurityAuditActorKind.Unauthenticated
+                _ => SecurityAuditActorKind.Anonymous
             };
-            var actorId = actorKind is SecurityAuditActorKind.Tenant or SecurityAuditActorKind.Platform
+            var actorId = actorKind is SecurityAuditActorKind.User or SecurityAuditActorKind.Platform
                 ? principal.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? principal.FindFirst("sub")?.Value
                 : actorKind == SecurityAuditActorKind.Device ? principal.FindFirst("device_id")?.Value : null;
-            var isTenantActor = actorKind != SecurityAuditActorKind.Unauthenticated;
+            var isTenantActor = actorKind != SecurityAuditActorKind.Anonymous;
             return new SecurityAuditContextSnapshot(
                 actorKind,
                 actorId,

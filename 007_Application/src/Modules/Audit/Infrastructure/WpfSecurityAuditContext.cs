@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Evvitra.Modules.Audit.Application;
 
 namespace Evvitra.Modules.Audit.Infrastructure;
