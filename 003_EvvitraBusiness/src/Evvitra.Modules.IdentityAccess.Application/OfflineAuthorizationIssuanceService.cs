@@ -96,7 +96,7 @@ public sealed class OfflineAuthorizationIssuanceService : IOfflineAuthorizationI
             subject.UserId, subject.Username, subject.Role, permissions, proof);
         var envelope = _signer.Sign(payload);
         await _audit.AppendAsync(new SecurityAuditEvent(
-            "offline_authorization.issue", SecurityAuditOutcome.Success,
+            "offline_authorization.issue", SecurityAuditOutcome.Succeeded,
             "offline_authorization", authorizationId.ToString("N"), null,
             new Dictionary<string, string> { ["username"] = subject.Username, ["role"] = subject.Role.ToString() },
             DeviceSubject(device)), cancellationToken);

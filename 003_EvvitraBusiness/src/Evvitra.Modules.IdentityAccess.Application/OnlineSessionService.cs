@@ -76,7 +76,7 @@ public sealed class OnlineSessionService : IOnlineSessionService
                 new NewRefreshCredential(refresh.CredentialId, refresh.SecretHash, sessionExpiresAt),
                 cancellationToken);
             await _audit.AppendAsync(new SecurityAuditEvent(
-                "session.login", SecurityAuditOutcome.Success, "session", sessionId.ToString("N"), null,
+                "session.login", SecurityAuditOutcome.Succeeded, "session", sessionId.ToString("N"), null,
                 new Dictionary<string, string> { ["username"] = credential.Username, ["session_id"] = sessionId.ToString("N") },
                 Subject(credential)), cancellationToken);
         }, cancellationToken);
@@ -123,7 +123,7 @@ public sealed class OnlineSessionService : IOnlineSessionService
             if (rotation == RefreshRotationResult.Rotated)
             {
                 await _audit.AppendAsync(new SecurityAuditEvent(
-                    "session.refresh", SecurityAuditOutcome.Success, "session", status.SessionId.ToString("N"), null,
+                    "session.refresh", SecurityAuditOutcome.Succeeded, "session", status.SessionId.ToString("N"), null,
                     new Dictionary<string, string> { ["session_id"] = status.SessionId.ToString("N") },
                     Subject(status)), cancellationToken);
             }
@@ -148,7 +148,7 @@ public sealed class OnlineSessionService : IOnlineSessionService
             await _sessionStore.RevokeAsync(sessionId, _clock.UtcNow, reason, cancellationToken);
             await _audit.AppendAsync(new SecurityAuditEvent(
                 string.Equals(reason, "logout", StringComparison.Ordinal) ? "session.logout" : "session.revoke",
-                SecurityAuditOutcome.Success, "session", sessionId.ToString("N"), null,
+                SecurityAuditOutcome.Succeeded, "session", sessionId.ToString("N"), null,
                 new Dictionary<string, string> { ["session_id"] = sessionId.ToString("N") }, null), cancellationToken);
         }, cancellationToken);
     }
@@ -166,7 +166,7 @@ public sealed class OnlineSessionService : IOnlineSessionService
                 "session.refresh_reuse", SecurityAuditOutcome.Denied, "session",
                 credential.SessionId.ToString("N"), "credential_reuse",
                 new Dictionary<string, string> { ["session_id"] = credential.SessionId.ToString("N") },
-                new SecurityAuditSubject(SecurityAuditActorKind.Tenant, credential.UserId.ToString(), credential.SubscriberId, null, null)), cancellationToken);
+                new SecurityAuditSubject(SecurityAuditActorKind.User, credential.UserId.ToString(), credential.SubscriberId, null, null)), cancellationToken);
         }, cancellationToken);
 
     public async Task<bool> IsValidAsync(
@@ -209,10 +209,10 @@ public sealed class OnlineSessionService : IOnlineSessionService
         status.UserId, status.Username, status.SubscriberId, status.BranchId, status.Role);
 
     private static SecurityAuditSubject Subject(TenantCredential credential) =>
-        new(SecurityAuditActorKind.Tenant, credential.UserId.ToString(), credential.SubscriberId, credential.BranchId, null);
+        new(SecurityAuditActorKind.User, credential.UserId.ToString(), credential.SubscriberId, credential.BranchId, null);
 
     private static SecurityAuditSubject Subject(AuthenticationSessionStatus status) =>
-        new(SecurityAuditActorKind.Tenant, status.UserId.ToString(), status.SubscriberId, status.BranchId, null);
+        new(SecurityAuditActorKind.User, status.UserId.ToString(), status.SubscriberId, status.BranchId, null);
 
     private static OnlineTokenPair ToPair(
         IssuedAccessToken access,

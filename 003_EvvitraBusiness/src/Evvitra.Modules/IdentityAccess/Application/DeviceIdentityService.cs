@@ -48,12 +48,12 @@ public sealed class DeviceIdentityService(
                 cancellationToken);
             await audit.AppendAsync(new SecurityAuditEvent(
                 "device.enrollment_create",
-                SecurityAuditOutcome.Success,
+                SecurityAuditOutcome.Succeeded,
                 "device_enrollment",
                 issued.SelectorId.ToString("N"),
                 Metadata: new Dictionary<string, string> { ["device_name"] = normalizedName },
                 Subject: new SecurityAuditSubject(
-                    SecurityAuditActorKind.TenantUser,
+                    SecurityAuditActorKind.User,
                     actor.UserId.ToString(),
                     actor.SubscriberId,
                     branchId)), cancellationToken);
@@ -104,7 +104,7 @@ public sealed class DeviceIdentityService(
             {
                 await audit.AppendAsync(new SecurityAuditEvent(
                     "device.register",
-                    SecurityAuditOutcome.Success,
+                    SecurityAuditOutcome.Succeeded,
                     "device",
                     deviceId.ToString("D"),
                     Metadata: new Dictionary<string, string>
@@ -165,7 +165,7 @@ public sealed class DeviceIdentityService(
             {
                 await audit.AppendAsync(new SecurityAuditEvent(
                     "device.credential_rotate",
-                    SecurityAuditOutcome.Success,
+                    SecurityAuditOutcome.Succeeded,
                     "device",
                     resolved.Credential.DeviceId.ToString("D"),
                     Subject: DeviceSubject(resolved)), cancellationToken);
@@ -173,7 +173,7 @@ public sealed class DeviceIdentityService(
 
             return result;
         }, cancellationToken);
-        if (rotation == DeviceCredentialRotationResult.Reused)
+        if (rotation == DeviceCredentialRotationResult.AlreadyConsumed)
         {
             await RevokeForReuseAsync(resolved, now, cancellationToken);
             throw Unavailable();
@@ -241,12 +241,12 @@ public sealed class DeviceIdentityService(
                 cancellationToken);
             await audit.AppendAsync(new SecurityAuditEvent(
                 "device.revoke",
-                SecurityAuditOutcome.Success,
+                SecurityAuditOutcome.Succeeded,
                 "device",
                 deviceId.ToString("D"),
                 "administrative_action",
                 Subject: new SecurityAuditSubject(
-                    SecurityAuditActorKind.TenantUser,
+                    SecurityAuditActorKind.User,
                     actor.UserId.ToString(),
                     actor.SubscriberId,
                     status.BranchId,

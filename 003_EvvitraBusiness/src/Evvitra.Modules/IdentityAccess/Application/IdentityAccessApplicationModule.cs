@@ -9,7 +9,6 @@ public static class IdentityAccessApplicationModule
     public static IServiceCollection AddIdentityAccessApplication(
         this IServiceCollection services)
     {
-        services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IUserManagementService, UserManagementService>();
         services.AddScoped<IPlatformAuthService, PlatformAuthService>();
         return services;

@@ -58,13 +58,13 @@ public class PlatformAuthService : IPlatformAuthService
         {
             await _audit.AppendAsync(new SecurityAuditEvent(
                 EventType: "session.login",
-                Outcome: SecurityAuditOutcome.Success,
-                SubjectType: "platform_user",
-                SubjectId: user.Id.ToString(),
+                Outcome: SecurityAuditOutcome.Succeeded,
+                TargetType: "platform_user",
+                TargetId: user.Id.ToString(),
                 Reason: null,
-                Data: new Dictionary<string, string> { ["username"] = user.Username },
-                Actor: new SecurityAuditSubject(
-                    SecurityAuditActorKind.FounderPlatform,
+                Metadata: new Dictionary<string, string> { ["username"] = user.Username },
+                Subject: new SecurityAuditSubject(
+                    SecurityAuditActorKind.Platform,
                     user.Id.ToString())), cancellationToken);
         }
 
@@ -85,13 +85,13 @@ public class PlatformAuthService : IPlatformAuthService
             await _audit.AppendAsync(new SecurityAuditEvent(
                 EventType: "session.login",
                 Outcome: SecurityAuditOutcome.Denied,
-                SubjectType: "platform_user",
-                SubjectId: null,
+                TargetType: "platform_user",
+                TargetId: null,
                 Reason: "invalid_credentials",
-                Data: string.IsNullOrWhiteSpace(username)
+                Metadata: string.IsNullOrWhiteSpace(username)
                     ? null
                     : new Dictionary<string, string> { ["username"] = username },
-                Actor: null),
+                Subject: null),
                 cancellationToken);
         }
         catch (Exception exception)

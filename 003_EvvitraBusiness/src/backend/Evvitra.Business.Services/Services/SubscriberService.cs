@@ -121,17 +121,17 @@ public class SubscriberService : ISubscriberService
         var administrator = new InitialTenantAdministrator(
             subscriber.Id, dto.AdminUsername, dto.Email,
             _hasher.Hash(dto.AdminPassword), dto.AdminFirstName, dto.AdminLastName,
-            UserRole.Administrador);
+            UserRole.Admin);
 
         await _tenantAccess.CreateInitialAdministratorAsync(administrator, ct);
 
         if (_audit is not null)
             await _audit.AppendAsync(new SecurityAuditEvent(
-                "user.create", SecurityAuditOutcome.Success, "subscriber", subscriber.Id.ToString(),
-                Details: new Dictionary<string, string>
+                "user.create", SecurityAuditOutcome.Succeeded, "subscriber", subscriber.Id.ToString(),
+                Metadata: new Dictionary<string, string>
                 {
                     ["username"] = dto.AdminUsername,
-                    ["role"] = UserRole.Administrador.ToString()
+                    ["role"] = UserRole.Admin.ToString()
                 }), ct);
 
         await tx.CommitAsync(ct);
@@ -254,7 +254,7 @@ public class SubscriberService : ISubscriberService
 
     private Task AppendPlatformAsync(string action, string targetType, int? subscriberId, CancellationToken ct)
         => _audit?.AppendAsync(new SecurityAuditEvent(
-            action, SecurityAuditOutcome.Success, targetType, subscriberId?.ToString(),
+            action, SecurityAuditOutcome.Succeeded, targetType, subscriberId?.ToString(),
             "support_access", new Dictionary<string, string> { ["support_reason"] = "platform-administration" }), ct)
             ?? Task.CompletedTask;
 
