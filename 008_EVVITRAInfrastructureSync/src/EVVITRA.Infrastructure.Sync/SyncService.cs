@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 using Evvitra.Business.Interfaces.Services;
 using Evvitra.Data.Context;
 using Evvitra.Data.Entities;
-using Evvitra.Data.Entities.Enums;
+using Evvitra.Data.Enums;
 using Evvitra.Data.Models.DTOs;
 using Evvitra.Data.Models.Responses;
 

@@ -4,7 +4,7 @@ namespace Evvitra.Business.Interfaces.Services;
 
 public interface ISyncService
 {
-    Task<(int customers, int products)> SyncCatalogAsync(CancellationToken cancellationToken = default);
+    Task<(int CategoriesSynced, int ProductsSynced)> SyncCatalogAsync(CancellationToken cancellationToken = default);
     Task<int> UploadPendingSalesAsync(CancellationToken cancellationToken = default);
     Task<SyncSummaryDto> SyncAllAsync(CancellationToken cancellationToken = default);
 }

@@ -5,19 +5,14 @@ using Evvitra.Data.Models.Responses;
 
 namespace Evvitra.Infrastructure.Sync;
 
-/// <summary>Cliente de autorizaciones offline del operador de la instalación.</summary>
-public interface IOfflineAuthorizationApiClient
-{
-    Task<OfflineAuthorizationDto> IssueAsync(string username, string password, CancellationToken cancellationToken = default);
-}
-
 /// <summary>Resultado clasificado de solicitar una autorización offline.</summary>
 public sealed class OfflineAuthorizationApiException : Exception
 {
-    public OfflineAuthorizationApiException(OfflineAuthorizationApiFailureKind kind, HttpStatusCode? statusCode = null, Exception? innerException = null)
-        : base("Usuario o contraseña incorrectos o autorización offline no disponible.", innerException) { Kind = kind; StatusCode = statusCode; }
+    public OfflineAuthorizationApiException(OfflineAuthorizationApiFailureKind kind, HttpStatusCode? statusCode = null, Exception? innerException = null, string? reasonCode = null)
+        : base("Usuario o contraseña incorrectos o autorización offline no disponible.", innerException) { Kind = kind; StatusCode = statusCode; ReasonCode = reasonCode; }
     public OfflineAuthorizationApiFailureKind Kind { get; }
     public HttpStatusCode? StatusCode { get; }
+    public string? ReasonCode { get; }
 }
 
 public sealed class HttpOfflineAuthorizationApiClient : IOfflineAuthorizationApiClient
@@ -37,11 +32,12 @@ public sealed class HttpOfflineAuthorizationApiClient : IOfflineAuthorizationApi
     private static OfflineAuthorizationApiException Classify(HttpResponseMessage response)
     {
         var status = response.StatusCode;
+        var reason = response.Headers.TryGetValues("X-Evvavo-Failure", out var failure) ? failure.FirstOrDefault() : null;
         if (status is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests or >= HttpStatusCode.InternalServerError)
-            return new OfflineAuthorizationApiException(OfflineAuthorizationApiFailureKind.Transient, status);
+            return new OfflineAuthorizationApiException(OfflineAuthorizationApiFailureKind.Transient, status, reasonCode: reason);
         if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             return new OfflineAuthorizationApiException(response.Headers.TryGetValues("X-Evvavo-Failure", out var values) && values.Contains("user-denied", StringComparer.Ordinal) ?
-                OfflineAuthorizationApiFailureKind.SessionDenied : OfflineAuthorizationApiFailureKind.SignInDenied, status);
-        return new OfflineAuthorizationApiException(OfflineAuthorizationApiFailureKind.Denied, status);
+                OfflineAuthorizationApiFailureKind.Denied : OfflineAuthorizationApiFailureKind.DeviceRejected, status, reasonCode: reason);
+        return new OfflineAuthorizationApiException(OfflineAuthorizationApiFailureKind.Denied, status, reasonCode: reason);
     }
 }

@@ -6,7 +6,7 @@ namespace Evvitra.Infrastructure.Sync;
 /// <summary>Sincronización no configurada (si falta ApiBaseUrl).</summary>
 internal sealed class NullSyncService : ISyncService
 {
-    public Task<(int Products, int Customers)> SyncCatalogAsync(CancellationToken cancellationToken = default)
+    public Task<(int CategoriesSynced, int ProductsSynced)> SyncCatalogAsync(CancellationToken cancellationToken = default)
         => Task.FromResult((0, 0));
 
     public Task<int> UploadPendingSalesAsync(CancellationToken cancellationToken = default)

@@ -65,10 +65,7 @@ public sealed class OfflineAuthorizationAuthService : IAuthService
         var device = await ReadActiveDeviceAsync(cancellationToken);
         try
         {
-            var request = new OfflineLoginRequestDto(
-                _clock.UtcNow,
-                Sha256Base64Url.ComputeHash(password));
-            var response = await _api.LoginAsync(trimmedUsername, request, cancellationToken);
+            var response = await _api.IssueAsync(trimmedUsername, password, cancellationToken);
             return await CompleteOnlineAsync(
                 response, device, trimmedUsername, password, cancellationToken);
         }
