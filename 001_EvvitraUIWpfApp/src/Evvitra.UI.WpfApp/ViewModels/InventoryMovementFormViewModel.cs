@@ -43,7 +43,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         }
 
         /// <summary>"Registrar Entrada" o "Ajustar Stock" según el tipo inicial del diálogo.</summary>
-        public string Title => MovementType == InventoryMovementType.Entrada
+        public string Title => MovementType == InventoryMovementType.Purchase
             ? "Registrar Entrada"
             : "Ajustar Stock";
 
@@ -63,7 +63,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         public int StockResultante => StockActual + SignedQuantity;
 
         /// <summary>Cantidad con el signo que espera la Business Layer (Daño/Merma sale del stock).</summary>
-        private int SignedQuantity => MovementType == InventoryMovementType.DanoMerma
+        private int SignedQuantity => MovementType == InventoryMovementType.Damage
             ? -Math.Abs(Quantity)
             : Quantity;
 
@@ -173,15 +173,15 @@ namespace Evvitra.UI.WpfApp.ViewModels
         {
             AvailableTypes.Clear();
 
-            if (defaultType == InventoryMovementType.Entrada)
+            if (defaultType == InventoryMovementType.Purchase)
             {
-                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.Entrada,           "📥 Compra / Entrada"));
-                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.DevolucionCliente, "↩ Devolución de cliente"));
+                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.Purchase,           "📥 Compra / Entrada"));
+                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.Return, "↩ Devolución de cliente"));
             }
             else
             {
-                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.Ajuste,     "⚖ Ajuste (+ / −)"));
-                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.DanoMerma,  "🗑 Daño / Merma"));
+                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.Adjustment,     "⚖ Ajuste (+ / −)"));
+                AvailableTypes.Add(new MovementTypeItem(InventoryMovementType.Damage,  "🗑 Daño / Merma"));
             }
         }
 

@@ -419,12 +419,13 @@ namespace Evvitra.UI.WpfApp.ViewModels
             InventoryViewModel inventoryVm = new InventoryViewModel(_inventoryService);
 
             // Prompt 6.4.AD — abre el sub-panel de formulario para un movimiento manual del producto seleccionado.
-            inventoryVm.EntryRequested += (item) => ShowInventoryMovementForm(item, InventoryMovementType.Entry);
-            inventoryVm.AdjustRequested += (item) => ShowInventoryMovementForm(item, InventoryMovementType.Adjust);
+            inventoryVm.EntryRequested += (item) => ShowInventoryMovementForm(item, InventoryMovementType.Purchase);
+            inventoryVm.AdjustRequested += (item) => ShowInventoryMovementForm(item, InventoryMovementType.Adjustment);
             // Prompt 6.4.AE — abre el sub-panel de historial para el producto seleccionado.
             inventoryVm.HistoryRequested += ShowInventoryMovements;
 
             CurrentView = inventoryVm;
+            inventoryVm.LoadAsync();
         }
 
         private void ShowInventoryMovementForm(InventoryDto item, InventoryMovementType defaultType)

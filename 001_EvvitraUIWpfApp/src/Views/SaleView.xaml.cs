@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace Evvitra.UI.WpfApp.Views;
+
+public partial class SaleView : UserControl
+{
+    public SaleView() => InitializeComponent();
+}
