@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Evvitra.Business.Services.Converters;
+using Evvitra.Business.Services.Implementation;
 using Evvitra.Data.Context;
 using Evvitra.Data.Entities;
 using Evvitra.Data.Models.DTOs;
@@ -56,7 +57,7 @@ public sealed class SyncController(EvvitraDbContextBase db, IDeviceContext devic
         }
 
         var customerExists = upload.CustomerId is { } customerId && await db.Customers.AnyAsync(c => c.Id == customerId, ct);
-        db.Sales.Add(new Sale
+        var sale = new Sale
         {
             SaleNumber = upload.SaleNumber,
             BranchId = device.Current.BranchId,
@@ -76,13 +77,18 @@ public sealed class SyncController(EvvitraDbContextBase db, IDeviceContext devic
             {
                 ProductId = d.ProductId, Quantity = d.Quantity, UnitPrice = d.UnitPrice, TaxRate = d.TaxRate,
                 DiscountPercent = d.DiscountPercent, SerialNumber = d.SerialNumber, BypassInventory = d.BypassInventory,
-                Total = Math.Round(d.Quantity * d.UnitPrice * (1 - d.DiscountPercent / 100) * (1 + d.TaxRate / 100), 2),
             }).ToList(),
             Payments = upload.Payments.Select(p => new SalePayment
             {
                 PaymentMethod = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference, ReceivedAt = p.ReceivedAt,
             }).ToList(),
-        });
+        };
+        foreach (var detail in sale.Details)
+        {
+            SaleService.ApplyLineTotal(detail);
+        }
+
+        db.Sales.Add(sale);
         await db.SaveChangesAsync(ct);
     }
 }

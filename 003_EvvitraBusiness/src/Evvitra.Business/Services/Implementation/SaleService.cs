@@ -268,16 +268,12 @@ public class SaleService : ISaleService
         _inventoryRepository.GetQueryable()
             .FirstOrDefaultAsync(i => i.ProductId == productId && i.BranchId == branchId, cancellationToken);
 
-    /// <summary>Bruto = cantidad × precio; descuento sobre el bruto; impuesto sobre el bruto menos el descuento.</summary>
     private static void Recalculate(Sale sale)
     {
         decimal subTotal = 0, discount = 0, tax = 0;
         foreach (var detail in sale.Details)
         {
-            var gross = Round(detail.Quantity * detail.UnitPrice);
-            var lineDiscount = Round(gross * detail.DiscountPercent / 100m);
-            var lineTax = Round((gross - lineDiscount) * detail.TaxRate / 100m);
-            detail.Total = gross - lineDiscount + lineTax;
+            var (gross, lineDiscount, lineTax) = ApplyLineTotal(detail);
             subTotal += gross;
             discount += lineDiscount;
             tax += lineTax;
@@ -287,6 +283,19 @@ public class SaleService : ISaleService
         sale.DiscountAmount = discount;
         sale.TaxAmount = tax;
         sale.Total = subTotal - discount + tax;
+    }
+
+    /// <summary>
+    /// Bruto = cantidad × precio; descuento sobre el bruto; impuesto sobre el bruto menos el descuento.
+    /// Asigna el total de la línea y devuelve sus importes.
+    /// </summary>
+    public static (decimal Gross, decimal Discount, decimal Tax) ApplyLineTotal(SaleDetail detail)
+    {
+        var gross = Round(detail.Quantity * detail.UnitPrice);
+        var discount = Round(gross * detail.DiscountPercent / 100m);
+        var tax = Round((gross - discount) * detail.TaxRate / 100m);
+        detail.Total = gross - discount + tax;
+        return (gross, discount, tax);
     }
 
     private static decimal Round(decimal value) => Math.Round(value, 2, MidpointRounding.AwayFromZero);
