@@ -29,8 +29,7 @@ public sealed class DpapiLocalDeviceCredentialStore : ILocalDeviceCredentialStor
         try
         {
             if (!File.Exists(_path)) return null;
-            var protectedBytes = await File.ReadAllBytesAsync(_path, cancellationToken);
-            var plainBytes = ProtectedData.Unprotect(protectedBytes, Entropy, DataProtectionScope.CurrentUser);
+            var plainBytes = await DpapiFile.ReadAsync(_path, Entropy, cancellationToken);
             try
             {
                 var document = JsonSerializer.Deserialize<StoreDocument>(plainBytes);
@@ -49,28 +48,13 @@ public sealed class DpapiLocalDeviceCredentialStore : ILocalDeviceCredentialStor
     {
         ValidateCredential(credential);
         await _gate.WaitAsync(cancellationToken);
-        var temporaryPath = _path + ".tmp";
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path) ?? throw new InvalidOperationException("La ruta protegida no tiene directorio."));
-            var plainBytes = JsonSerializer.SerializeToUtf8Bytes(new StoreDocument(StoreVersion, credential));
-            byte[] protectedBytes;
-            try { protectedBytes = ProtectedData.Protect(plainBytes, Entropy, DataProtectionScope.CurrentUser); }
-            finally { CryptographicOperations.ZeroMemory(plainBytes); }
-            await using (var stream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.Asynchronous | FileOptions.WriteThrough))
-            {
-                await stream.WriteAsync(protectedBytes, cancellationToken);
-                await stream.FlushAsync(cancellationToken);
-                stream.Flush(true);
-            }
-            File.Move(temporaryPath, _path, overwrite: true);
+            await DpapiFile.WriteAsync(
+                _path, JsonSerializer.SerializeToUtf8Bytes(new StoreDocument(StoreVersion, credential)), Entropy, cancellationToken);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException) { throw Unavailable(ex); }
-        finally
-        {
-            TryDelete(temporaryPath);
-            _gate.Release();
-        }
+        finally { _gate.Release(); }
     }
 
     public async Task DeleteAsync(CancellationToken cancellationToken = default)
@@ -94,7 +78,6 @@ public sealed class DpapiLocalDeviceCredentialStore : ILocalDeviceCredentialStor
     }
 
     private static InvalidOperationException Unavailable(Exception? inner = null) => new("La credencial protegida del dispositivo no está disponible.", inner);
-    private static void TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } }
 
     private sealed record StoreDocument(int Version, LocalDeviceCredential Credential);
 }

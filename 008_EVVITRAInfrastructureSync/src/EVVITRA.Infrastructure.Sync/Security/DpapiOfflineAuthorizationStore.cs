@@ -97,11 +97,10 @@ public sealed class DpapiOfflineAuthorizationStore : ILocalOfflineAuthorizationS
         if (!File.Exists(_path)) return NewDocument();
         try
         {
-            var protectedBytes = await File.ReadAllBytesAsync(_path, cancellationToken);
             byte[]? plainBytes = null;
             try
             {
-                plainBytes = ProtectedData.Unprotect(protectedBytes, Entropy, DataProtectionScope.CurrentUser);
+                plainBytes = await DpapiFile.ReadAsync(_path, Entropy, cancellationToken);
                 var document = JsonSerializer.Deserialize<StoreDocument>(plainBytes);
                 if (document is null) throw Unavailable();
                 ValidateDocument(document);
@@ -116,24 +115,8 @@ public sealed class DpapiOfflineAuthorizationStore : ILocalOfflineAuthorizationS
     private async Task WriteDocumentAsync(StoreDocument document, CancellationToken cancellationToken)
     {
         ValidateDocument(document);
-        var temporaryPath = _path + ".tmp";
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path) ?? throw new InvalidOperationException("La ruta protegida no tiene directorio."));
-            var plainBytes = JsonSerializer.SerializeToUtf8Bytes(document);
-            byte[] protectedBytes;
-            try { protectedBytes = ProtectedData.Protect(plainBytes, Entropy, DataProtectionScope.CurrentUser); }
-            finally { CryptographicOperations.ZeroMemory(plainBytes); }
-            await using (var stream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.Asynchronous | FileOptions.WriteThrough))
-            {
-                await stream.WriteAsync(protectedBytes, cancellationToken);
-                await stream.FlushAsync(cancellationToken);
-                stream.Flush(true);
-            }
-            File.Move(temporaryPath, _path, overwrite: true);
-        }
+        try { await DpapiFile.WriteAsync(_path, JsonSerializer.SerializeToUtf8Bytes(document), Entropy, cancellationToken); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException) { throw Unavailable(ex); }
-        finally { TryDelete(temporaryPath); }
     }
 
     private static StoreDocument NewDocument() => new(StoreVersion, new Dictionary<string, OfflineAuthorizationEnvelope>(StringComparer.Ordinal), null);
@@ -165,7 +148,6 @@ public sealed class DpapiOfflineAuthorizationStore : ILocalOfflineAuthorizationS
     }
 
     private static InvalidOperationException Unavailable(Exception? inner = null) => new("Las autorizaciones offline protegidas no están disponibles.", inner);
-    private static void TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } }
 
     private sealed record StoreDocument(int Version, Dictionary<string, OfflineAuthorizationEnvelope> Authorizations, DateTime? LastTrustedUtc);
 }
