@@ -260,8 +260,8 @@ namespace Evvitra.UI.WpfApp.ViewModels
             try
             {
                 var confirmed = await _saleService.ConfirmSaleAsync(CurrentSale.Id);
-                SaleConfirmed?.Invoke(confirmed);
                 CurrentSale = null;
+                SaleConfirmed?.Invoke(confirmed);
             }
             catch (System.Exception ex)
             {
