@@ -116,13 +116,13 @@ namespace Evvitra.UI.WpfApp.ViewModels
         {
             _mode              = CategoryFormMode.Edit;
             _editingCategoryId = category.Id;
+            StatusMessage    = string.Empty;
+            HasErrors        = false;
             await LoadParentsAsync(category.Id);   // excluye a sí mismo de los posibles padres
             Name             = category.Name;
             Description      = category.Description;
             ParentCategoryId = category.ParentCategoryId;
             IsActive         = category.IsActive;
-            StatusMessage    = string.Empty;
-            HasErrors        = false;
             OnPropertyChanged(nameof(Title));
         }
 

@@ -159,8 +159,8 @@ namespace Evvitra.UI.WpfApp.ViewModels
             try
             {
                 await _categoryService.DeleteCategoryAsync(SelectedCategory.Id);
-                StatusMessage = "Categoría eliminada.";
                 await SearchAsync();
+                StatusMessage = "Categoría eliminada.";
             }
             catch (InvalidOperationException ex)
             {
@@ -185,8 +185,8 @@ namespace Evvitra.UI.WpfApp.ViewModels
             {
                 var nuevoEstado = !SelectedCategory.IsActive;
                 await _categoryService.SetCategoryActiveStatusAsync(SelectedCategory.Id, nuevoEstado);
-                StatusMessage = nuevoEstado ? "Categoría activada." : "Categoría desactivada.";
                 await SearchAsync();
+                StatusMessage = nuevoEstado ? "Categoría activada." : "Categoría desactivada.";
             }
             catch (Exception ex)
             {

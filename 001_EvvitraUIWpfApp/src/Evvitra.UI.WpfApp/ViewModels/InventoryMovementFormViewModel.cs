@@ -11,8 +11,8 @@ namespace Evvitra.UI.WpfApp.ViewModels
     /// ViewModel del formulario de movimiento de inventario — Flujo 7.
     /// Se usa tanto para Registrar Entrada (Compra/Entrada, Devolución de cliente)
     /// como para Ajustar Stock (Ajuste+/-, Daño/Merma).
-    /// MovementType se fija al abrir el diálogo; Quantity es siempre positivo aquí
-    /// y se convierte al signo correcto antes de llamar a la Business Layer.
+    /// MovementType se fija al abrir el diálogo; Quantity es positivo aquí (salvo en Ajuste,
+    /// que admite negativos para restar) y se convierte al signo correcto antes de llamar a la Business Layer.
     /// </summary>
     public class InventoryMovementFormViewModel : BaseViewModel
     {
@@ -85,13 +85,13 @@ namespace Evvitra.UI.WpfApp.ViewModels
             }
         }
 
-        /// <summary>Cantidad a mover. Se enlaza al campo de texto en la vista. Siempre positiva.</summary>
+        /// <summary>Cantidad a mover. Se enlaza al campo de texto en la vista. Positiva, salvo en Ajuste (+ / −).</summary>
         public int Quantity
         {
             get => _quantity;
             set
             {
-                if (SetProperty(ref _quantity, value < 0 ? 0 : value))
+                if (SetProperty(ref _quantity, value < 0 && MovementType != InventoryMovementType.Adjustment ? 0 : value))
                 {
                     OnPropertyChanged(nameof(StockResultante));
                     OnPropertyChanged(nameof(StockResultanteNegativo));

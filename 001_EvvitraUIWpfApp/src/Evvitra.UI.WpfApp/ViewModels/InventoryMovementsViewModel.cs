@@ -80,6 +80,7 @@ public class InventoryMovementsViewModel : BaseViewModel
             var filter = new InventoryMovementFilterDto
             {
                 InventoryId = _inventory?.InventoryId,
+                ProductId = _inventory?.ProductId,
                 Type = FilterType,
                 From = FilterFrom,
                 To = FilterTo,

@@ -48,7 +48,7 @@ public class LoginViewModel : BaseViewModel
     public string ErrorMessage
     {
         get => _errorMessage;
-        set => SetProperty(ref _errorMessage, value);
+        set { if (SetProperty(ref _errorMessage, value)) OnPropertyChanged(nameof(HasError)); }
     }
     private string _errorMessage = string.Empty;
 

@@ -28,7 +28,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
             _productService = productService;
             CanManageCatalog = canManageCatalog;
 
-            SearchCommand = new AsyncRelayCommand(SearchAsync);
+            SearchCommand = new AsyncRelayCommand(LoadAsync);
             NewProductCommand = new RelayCommand(() => NewProductRequested?.Invoke(), () => CanManageCatalog);
             EditProductCommand = new RelayCommand(() => EditProductRequested?.Invoke(SelectedProduct), () => CanManageCatalog && SelectedProduct != null);
             DeleteProductCommand = new AsyncRelayCommand(DeleteSelectedAsync, () => CanManageCatalog && SelectedProduct != null);
@@ -152,8 +152,8 @@ namespace Evvitra.UI.WpfApp.ViewModels
             try
             {
                 await _productService.DeleteProductAsync(SelectedProduct.Id);
-                StatusMessage = "Producto eliminado.";
                 await SearchAsync();
+                StatusMessage = "Producto eliminado.";
             }
             catch (System.InvalidOperationException ex)
             {
@@ -178,8 +178,8 @@ namespace Evvitra.UI.WpfApp.ViewModels
             {
                 var nuevoEstado = !SelectedProduct.IsActive;
                 await _productService.SetProductActiveStatusAsync(SelectedProduct.Id, nuevoEstado);
-                StatusMessage = nuevoEstado ? "Producto activado." : "Producto desactivado.";
                 await SearchAsync();
+                StatusMessage = nuevoEstado ? "Producto activado." : "Producto desactivado.";
             }
             catch (System.Exception ex)
             {

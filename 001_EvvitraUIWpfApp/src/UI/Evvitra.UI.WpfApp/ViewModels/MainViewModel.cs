@@ -235,7 +235,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         /// </summary>
         private async Task TriggerBackgroundSyncAsync()
         {
-            if (_syncService == null) return;
+            if (_syncService == null || IsSyncing) return;
 
             IsSyncing = true;
             SyncStatus = "Sincronizando con la nube…";
@@ -266,7 +266,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
             CashSessionViewModel cashSessionVm = new CashSessionViewModel(_cashSessionService);
 
             cashSessionVm.SessionReady += (_) => ShowPos();
-            cashSessionVm.SessionClosed += ShowLogin;
+            cashSessionVm.SessionClosed += LogoutAndReturn;
 
             CurrentView = cashSessionVm;
 

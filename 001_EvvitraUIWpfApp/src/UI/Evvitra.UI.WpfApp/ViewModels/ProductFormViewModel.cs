@@ -125,6 +125,8 @@ namespace Evvitra.UI.WpfApp.ViewModels
         {
             _mode = ProductFormMode.Edit;
             _editingProductId = product.Id;
+            StatusMessage = string.Empty;
+            HasErrors = false;
 
             await LoadCategoriesAsync();
 
@@ -143,8 +145,6 @@ namespace Evvitra.UI.WpfApp.ViewModels
             RequiresSerial = product.RequiresSerial;
             ImageUrl = product.ImageUrl;
 
-            StatusMessage = string.Empty;
-            HasErrors = false;
             OnPropertyChanged(nameof(Title));
         }
 
