@@ -25,6 +25,7 @@ public class SyncService : ISyncService
     private readonly IServiceScopeFactory                _scopeFactory;
     private readonly ISessionContext                     _session;
     private readonly ILogger<SyncService>                _logger;
+    private int                                          _lastSalesFailed;
 
     public SyncService(
         HttpClient               http,
@@ -66,6 +67,7 @@ public class SyncService : ISyncService
         try
         {
             uploaded = await UploadPendingSalesAsync(cancellationToken);
+            failed   = _lastSalesFailed;
         }
         catch (Exception ex)
         {
@@ -248,6 +250,7 @@ public class SyncService : ISyncService
     /// <inheritdoc />
     public async Task<int> UploadPendingSalesAsync(CancellationToken cancellationToken = default)
     {
+        _lastSalesFailed = 0;
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<EvvitraDbContextBase>();
 
@@ -292,6 +295,7 @@ public class SyncService : ISyncService
         await db.SaveChangesAsync(cancellationToken);
 
         var failCount = apiResult.Data.Where(r => !r.Success).ToList();
+        _lastSalesFailed = failCount.Count;
 
         foreach (var fail in failCount)
         {

@@ -141,6 +141,17 @@ public sealed class DesktopClientTests(ApiFactory api) : IClassFixture<ApiFactor
         await using var cloud = api.CreateDbContext();
         var uploaded = await cloud.Sales.IgnoreQueryFilters().SingleAsync(s => s.SaleNumber == sale.SaleNumber);
         Assert.Equal((branchId, sale.Total), (uploaded.BranchId, uploaded.Total));
+
+        var local = await services.GetRequiredService<IProductService>().CreateProductAsync(new CreateProductDto
+        {
+            Code = "LOCAL", Name = "Sólo en caja", CategoryId = category.Id, UnitPrice = 5m, Cost = 3m, MaxStock = 10,
+        });
+        var refused = await sales.CreateSaleAsync(new CreateSaleDto());
+        refused = await sales.AddDetailAsync(refused.Id, new AddSaleDetailDto { ProductId = local.Id, Quantity = 1, BypassInventory = true });
+        await sales.AddPaymentAsync(refused.Id, new AddSalePaymentDto { PaymentMethod = PaymentMethod.Cash, Amount = refused.Total });
+        await sales.ConfirmSaleAsync(refused.Id);
+        var summary = await sync.SyncAllAsync();
+        Assert.Equal((0, 1), (summary.SalesUploaded, summary.SalesFailed));
     }
 
     public void Dispose() => _keepAlive?.Dispose();
