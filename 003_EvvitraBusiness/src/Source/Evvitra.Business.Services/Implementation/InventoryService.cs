@@ -64,7 +64,7 @@ public class InventoryService : IInventoryService
         if (onlyLowStock)
         {
             rows = rows
-                .Where(r => r.Inventory is not null && r.Inventory.AvailableStock <= r.Product.MinStock)
+                .Where(r => (r.Inventory?.AvailableStock ?? 0) <= r.Product.MinStock)
                 .ToList();
         }
 
