@@ -84,8 +84,12 @@ public sealed class EcdsaOfflineAuthorizationVerifier : IOfflineAuthorizationVer
             {
                 if (string.IsNullOrWhiteSpace(entry.Key) || entry.Key.Length > 100 || entry.Key != entry.Key.Trim()) throw new ArgumentException("El identificador de llave no es válido.", nameof(publicKeysPem));
                 var key = ECDsa.Create();
-                key.ImportFromPem(entry.Value);
-                EcdsaOfflineAuthorizationSigner.EnsureP256(key);
+                try
+                {
+                    key.ImportFromPem(entry.Value);
+                    EcdsaOfflineAuthorizationSigner.EnsureP256(key);
+                }
+                catch { key.Dispose(); throw; }
                 keys.Add(entry.Key, key);
             }
             _publicKeys = keys;
