@@ -130,11 +130,15 @@ public sealed class DesktopClientTests(ApiFactory api) : IClassFixture<ApiFactor
 
         await services.GetRequiredService<ICashSessionService>().OpenSessionAsync(new OpenCashSessionDto { InitialCash = 100m });
         var sales = services.GetRequiredService<ISaleService>();
-        var sale = await sales.CreateSaleAsync(new CreateSaleDto());
+        async Task<SaleDto> SellAsync(int productId, int quantity)
+        {
+            var sale = await sales.CreateSaleAsync(new CreateSaleDto());
+            sale = await sales.AddDetailAsync(sale.Id, new AddSaleDetailDto { ProductId = productId, Quantity = quantity, BypassInventory = true });
+            await sales.AddPaymentAsync(sale.Id, new AddSalePaymentDto { PaymentMethod = PaymentMethod.Cash, Amount = sale.Total });
+            return await sales.ConfirmSaleAsync(sale.Id);
+        }
         var product = await services.GetRequiredService<IProductService>().GetProductByCodeAsync("ARROZ");
-        sale = await sales.AddDetailAsync(sale.Id, new AddSaleDetailDto { ProductId = product!.Id, Quantity = 2, BypassInventory = true });
-        await sales.AddPaymentAsync(sale.Id, new AddSalePaymentDto { PaymentMethod = PaymentMethod.Cash, Amount = sale.Total });
-        await sales.ConfirmSaleAsync(sale.Id);
+        var sale = await SellAsync(product!.Id, 2);
 
         Assert.Equal(1, await sync.UploadPendingSalesAsync());
         Assert.Equal(0, await sync.UploadPendingSalesAsync());
@@ -146,10 +150,7 @@ public sealed class DesktopClientTests(ApiFactory api) : IClassFixture<ApiFactor
         {
             Code = "LOCAL", Name = "Sólo en caja", CategoryId = category.Id, UnitPrice = 5m, Cost = 3m, MaxStock = 10,
         });
-        var refused = await sales.CreateSaleAsync(new CreateSaleDto());
-        refused = await sales.AddDetailAsync(refused.Id, new AddSaleDetailDto { ProductId = local.Id, Quantity = 1, BypassInventory = true });
-        await sales.AddPaymentAsync(refused.Id, new AddSalePaymentDto { PaymentMethod = PaymentMethod.Cash, Amount = refused.Total });
-        await sales.ConfirmSaleAsync(refused.Id);
+        await SellAsync(local.Id, 1);
         var summary = await sync.SyncAllAsync();
         Assert.Equal((0, 1), (summary.SalesUploaded, summary.SalesFailed));
     }

@@ -90,17 +90,14 @@ public class LoginViewModel : BaseViewModel
         catch (UnauthorizedAccessException ex)
         {
             ErrorMessage = ex.Message;
-            OnPropertyChanged(nameof(HasError));
         }
         catch (InvalidOperationException ex)
         {
             ErrorMessage = ex.Message;
-            OnPropertyChanged(nameof(HasError));
         }
         catch (HttpRequestException)
         {
             ErrorMessage = "No fue posible comunicarse con la API de Evvavo.";
-            OnPropertyChanged(nameof(HasError));
         }
         finally
         {
