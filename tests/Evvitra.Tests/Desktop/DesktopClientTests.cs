@@ -15,7 +15,7 @@ using Evvitra.UI.Orchestration;
 
 namespace Evvitra.Tests.Desktop;
 
-/// <summary>La caja compuesta como en App (partes 009, 008 y 007) contra la API en el mismo proceso.</summary>
+/// <summary>La caja compuesta como en App (Evvitra.UI, Evvitra.Infrastructure.Sync y Evvitra.Infrastructure.Security) contra la API en el mismo proceso.</summary>
 public sealed class DesktopClientTests(ApiFactory api) : IClassFixture<ApiFactory>, IDisposable
 {
     private readonly string _localDatabase = $"Data Source=file:desk{Guid.NewGuid():N}?mode=memory&cache=shared";
