@@ -174,20 +174,18 @@ public abstract class EvvitraDbContextBase : DbContext
             if (typeof(TenantEntity).IsAssignableFrom(clrType))
             {
                 var parameter = Expression.Parameter(clrType, "e");
-                var tenantContextProperty = Expression.Property(
+                var currentSubscriberId = Expression.Property(
                     Expression.Constant(this, typeof(EvvitraDbContextBase)),
                     nameof(CurrentSubscriberId));
                 var entitySubscriberId = Expression.Convert(
                     Expression.Property(parameter, nameof(TenantEntity.SubscriberId)),
                     typeof(int?));
-                var subscriberFilter = Expression.Property(
-                    tenantContextProperty,
+                var hasCurrentSubscriber = Expression.Property(
+                    currentSubscriberId,
                     nameof(Nullable<int>.HasValue));
-                var tenantMatchesFilter = Expression.Equal(entitySubscriberId, tenantContextProperty);
+                var tenantMatchesFilter = Expression.Equal(entitySubscriberId, currentSubscriberId);
 
-                Expression combinedFilter = Expression.AndAlso(subscriberFilter, tenantMatchesFilter);
-
-                var lambda = Expression.Lambda(combinedFilter, parameter);
+                var lambda = Expression.Lambda(Expression.AndAlso(hasCurrentSubscriber, tenantMatchesFilter), parameter);
 
                 modelBuilder.Entity(clrType).HasQueryFilter(lambda);
             }

@@ -75,7 +75,7 @@ public sealed class OfflineAuthorizationAuthService : IAuthService
             await RecordDeniedAsync(trimmedUsername, device, "invalid_credentials", cancellationToken);
             throw new UnauthorizedAccessException(DeniedMessage, ex);
         }
-        catch (OfflineAuthorizationApiException ex) when ((int)ex.StatusCode is 403 or 409)
+        catch (OfflineAuthorizationApiException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Conflict)
         {
             var reason = string.Equals(
                 ex.ReasonCode,

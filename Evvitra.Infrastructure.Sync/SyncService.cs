@@ -294,10 +294,10 @@ public class SyncService : ISyncService
 
         await db.SaveChangesAsync(cancellationToken);
 
-        var failCount = apiResult.Data.Where(r => !r.Success).ToList();
-        _lastSalesFailed = failCount.Count;
+        var failures = apiResult.Data.Where(r => !r.Success).ToList();
+        _lastSalesFailed = failures.Count;
 
-        foreach (var fail in failCount)
+        foreach (var fail in failures)
         {
             _logger.LogWarning(
                 "Venta {SN} no sincronizada: {Err}",
@@ -306,7 +306,7 @@ public class SyncService : ISyncService
 
         _logger.LogInformation(
             "Ventas subidas: {Ok} exitosas, {Fail} fallidas.",
-            successNumbers.Count, failCount.Count);
+            successNumbers.Count, failures.Count);
 
         return successNumbers.Count;
     }

@@ -195,8 +195,7 @@ public class CategoryService : ICategoryService
 
         var query = _categoryRepository.GetQueryable()
             .Include(c => c.Products)
-            .Where(c => c.ParentCategoryId == null)
-            .AsQueryable();
+            .Where(c => c.ParentCategoryId == null);
 
         if (!includeInactive)
         {
@@ -218,14 +217,13 @@ public class CategoryService : ICategoryService
         _permissions.EnsureGranted("catalog.read");
 
         // Verificar que la categoría padre existe
-        var parentExists = await _categoryRepository.GetByIdAsync(parentCategoryId, cancellationToken);
-        if (parentExists == null)
+        var parentCategory = await _categoryRepository.GetByIdAsync(parentCategoryId, cancellationToken);
+        if (parentCategory == null)
             throw new KeyNotFoundException($"No se encontró la categoría padre con ID {parentCategoryId}.");
 
         var query = _categoryRepository.GetQueryable()
             .Include(c => c.Products)
-            .Where(c => c.ParentCategoryId == parentCategoryId)
-            .AsQueryable();
+            .Where(c => c.ParentCategoryId == parentCategoryId);
 
         if (!includeInactive)
         {

@@ -184,8 +184,7 @@ public class InventoryService : IInventoryService
         var query = _context.Set<InventoryMovement>()
             .Include(m => m.Inventory).ThenInclude(i => i.Product)
             .Include(m => m.User)
-            .Where(m => m.Inventory.BranchId == branchId)
-            .AsQueryable();
+            .Where(m => m.Inventory.BranchId == branchId);
 
         if (filter.InventoryId.HasValue)
         {

@@ -38,7 +38,7 @@ public sealed class DpapiOfflineAuthorizationStore : ILocalOfflineAuthorizationS
         try
         {
             var document = await ReadDocumentAsync(cancellationToken);
-            if (!document.Authorizations.ContainsKey(normalized) && document.Authorizations.Count >= 20)
+            if (!document.Authorizations.ContainsKey(normalized) && document.Authorizations.Count >= OfflineAuthorizationContract.MaximumUsersPerDevice)
                 throw new InvalidOperationException("La instalación alcanzó el límite de usuarios offline.");
             document.Authorizations[normalized] = authorization;
             await WriteDocumentAsync(document, cancellationToken);
@@ -123,7 +123,7 @@ public sealed class DpapiOfflineAuthorizationStore : ILocalOfflineAuthorizationS
 
     private static void ValidateDocument(StoreDocument document)
     {
-        if (document.Version != StoreVersion || document.Authorizations is null || document.Authorizations.Count > 20 || document.LastTrustedUtc is { Kind: not DateTimeKind.Utc }) throw Unavailable();
+        if (document.Version != StoreVersion || document.Authorizations is null || document.Authorizations.Count > OfflineAuthorizationContract.MaximumUsersPerDevice || document.LastTrustedUtc is { Kind: not DateTimeKind.Utc }) throw Unavailable();
         foreach (var authorization in document.Authorizations)
         {
             if (!string.Equals(authorization.Key, NormalizeUsername(authorization.Key), StringComparison.Ordinal))

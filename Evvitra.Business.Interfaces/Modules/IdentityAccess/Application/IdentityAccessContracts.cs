@@ -214,7 +214,7 @@ public interface IOfflineAuthorizationVerifier
 
 public interface IOfflinePasswordProofProtector
 {
-    OfflinePasswordProof Protect(string password, Guid authorizationId, int iterations = 600000);
+    OfflinePasswordProof Protect(string password, Guid authorizationId, int iterations = OfflineAuthorizationContract.MinimumPbkdf2Iterations);
     bool Verify(string password, Guid authorizationId, OfflinePasswordProof proof);
 }
 

@@ -88,10 +88,10 @@ public sealed class OfflineAuthorizationIssuanceService : IOfflineAuthorizationI
             throw new InvalidOperationException("La vigencia offline efectiva no es válida.");
         }
         var authorizationId = Guid.NewGuid();
-        var proof = _proofProtector.Protect(password, authorizationId, 600_000);
+        var proof = _proofProtector.Protect(password, authorizationId, OfflineAuthorizationContract.MinimumPbkdf2Iterations);
         var permissions = PredefinedRolePermissions.For(subject.Role).Order(StringComparer.Ordinal);
         var payload = new OfflineAuthorizationPayload(
-            authorizationId, 1, 1, issuedAt, issuedAt, expiresAt,
+            authorizationId, OfflineAuthorizationContract.FormatVersion, OfflineAuthorizationContract.PermissionCatalogVersion, issuedAt, issuedAt, expiresAt,
             device.DeviceId, device.SubscriberId, device.BranchId,
             subject.UserId, subject.Username, subject.Role, permissions, proof);
         var envelope = _signer.Sign(payload);

@@ -36,13 +36,13 @@ public sealed class HttpSecurityAuditContext(IHttpContextAccessor httpContextAcc
             var actorId = actorKind is SecurityAuditActorKind.User or SecurityAuditActorKind.Platform
                 ? principal.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? principal.FindFirst("sub")?.Value
                 : actorKind == SecurityAuditActorKind.Device ? principal.FindFirst("device_id")?.Value : null;
-            var isTenantActor = actorKind != SecurityAuditActorKind.Anonymous;
+            var isAuthenticatedActor = actorKind != SecurityAuditActorKind.Anonymous;
             return new SecurityAuditContextSnapshot(
                 actorKind,
                 actorId,
-                isTenantActor ? PositiveInt(principal.FindFirst("subscriber_id")?.Value) : null,
-                isTenantActor ? PositiveInt(principal.FindFirst("branch_id")?.Value) : null,
-                isTenantActor ? NonEmptyGuid(principal.FindFirst("device_id")?.Value) : null,
+                isAuthenticatedActor ? PositiveInt(principal.FindFirst("subscriber_id")?.Value) : null,
+                isAuthenticatedActor ? PositiveInt(principal.FindFirst("branch_id")?.Value) : null,
+                isAuthenticatedActor ? NonEmptyGuid(principal.FindFirst("device_id")?.Value) : null,
                 CorrelationId(context.TraceIdentifier),
                 context.Connection.RemoteIpAddress?.ToString(),
                 context.Request.Headers.UserAgent.ToString());

@@ -31,8 +31,8 @@ public sealed class OfflineAuthorizationCodec : IOfflineAuthorizationCodec
     public byte[] Encode(OfflineAuthorizationPayload payload)
     {
         ArgumentNullException.ThrowIfNull(payload);
-        var stream = new ArrayBufferWriter<byte>();
-        using (var writer = new Utf8JsonWriter(stream))
+        var buffer = new ArrayBufferWriter<byte>();
+        using (var writer = new Utf8JsonWriter(buffer))
         {
             writer.WriteStartObject();
             writer.WriteString("authorization_id", payload.AuthorizationId.ToString("D"));
@@ -62,8 +62,8 @@ public sealed class OfflineAuthorizationCodec : IOfflineAuthorizationCodec
             writer.WriteEndObject();
         }
 
-        if (stream.WrittenCount > MaximumPayloadBytes) throw new InvalidOperationException("La autorización offline excede el tamaño permitido.");
-        return stream.WrittenSpan.ToArray();
+        if (buffer.WrittenCount > MaximumPayloadBytes) throw new InvalidOperationException("La autorización offline excede el tamaño permitido.");
+        return buffer.WrittenSpan.ToArray();
     }
 
     public OfflineAuthorizationPayload Decode(ReadOnlySpan<byte> encoded)

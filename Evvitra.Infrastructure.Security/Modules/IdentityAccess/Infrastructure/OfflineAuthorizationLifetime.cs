@@ -16,7 +16,7 @@ public sealed class OfflineAuthorizationLifetime(IConfiguration configuration) :
                     ? value
                     : throw new InvalidOperationException("OfflineAuthorization:LifetimeHours debe ser un entero.")
                 : (int)OfflineAuthorizationContract.DefaultLifetime.TotalHours;
-            if (configuredHours < 1 || configuredHours > 168) throw new InvalidOperationException("OfflineAuthorization:LifetimeHours debe estar entre 1 y 168.");
+            if (configuredHours < 1 || configuredHours > (int)OfflineAuthorizationContract.MaximumLifetime.TotalHours) throw new InvalidOperationException("OfflineAuthorization:LifetimeHours debe estar entre 1 y 168.");
             return TimeSpan.FromHours(configuredHours);
         }
     }

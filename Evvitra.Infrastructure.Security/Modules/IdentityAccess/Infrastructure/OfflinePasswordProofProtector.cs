@@ -13,7 +13,7 @@ public sealed class OfflinePasswordProofProtector : IOfflinePasswordProofProtect
     private const int TagSize = 16;
     private static readonly byte[] Domain = Encoding.UTF8.GetBytes("Evvavo.OfflinePasswordProof.v1");
 
-    public OfflinePasswordProof Protect(string password, Guid authorizationId, int iterations = 600000)
+    public OfflinePasswordProof Protect(string password, Guid authorizationId, int iterations = OfflineAuthorizationContract.MinimumPbkdf2Iterations)
     {
         ValidateInput(password, authorizationId, iterations);
         var salt = RandomNumberGenerator.GetBytes(SaltSize);
@@ -83,7 +83,7 @@ public sealed class OfflinePasswordProofProtector : IOfflinePasswordProofProtect
     {
         if (string.IsNullOrEmpty(password) || password.Length > 256) throw new ArgumentException("La contraseña offline no es válida.", nameof(password));
         if (authorizationId == Guid.Empty) throw new ArgumentException("La concesión offline es obligatoria.", nameof(authorizationId));
-        if (iterations is < 600000 or > 2000000)
+        if (iterations is < OfflineAuthorizationContract.MinimumPbkdf2Iterations or > OfflineAuthorizationContract.MaximumPbkdf2Iterations)
             throw new ArgumentOutOfRangeException(nameof(iterations));
     }
 
