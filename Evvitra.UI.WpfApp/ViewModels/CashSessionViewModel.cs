@@ -8,7 +8,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
 {
     /// <summary>
     /// ViewModel para la pantalla de apertura y cierre de caja.
-    /// Flujo 2 — se abre la app y se consulta si hay caja activa.
+    /// Al abrir la app se consulta si hay caja activa.
     /// </summary>
     public class CashSessionViewModel : BaseViewModel
     {

@@ -6,7 +6,7 @@ using Evvitra.UI.WpfApp.ViewModels.Base;
 namespace Evvitra.UI.WpfApp.ViewModels
 {
     /// <summary>
-    /// ViewModel de la pantalla del catálogo de categorías (item 13.11).
+    /// ViewModel de la pantalla del catálogo de categorías.
     /// Lista, busca y permite editar/eliminar categorías.
     /// </summary>
     public class CategoryListViewModel : BaseViewModel

@@ -8,7 +8,7 @@ using Evvitra.UI.WpfApp.ViewModels.Base;
 namespace Evvitra.UI.WpfApp.ViewModels
 {
     /// <summary>
-    /// ViewModel del formulario de movimiento de inventario — Flujo 7.
+    /// ViewModel del formulario de movimiento de inventario.
     /// Se usa tanto para Registrar Entrada (Compra/Entrada, Devolución de cliente)
     /// como para Ajustar Stock (Ajuste+/-, Daño/Merma).
     /// MovementType se fija al abrir el diálogo; Quantity es positivo aquí (salvo en Ajuste,

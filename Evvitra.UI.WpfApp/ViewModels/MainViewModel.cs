@@ -1,4 +1,3 @@
-#region Prompt 6.3 - Ensamblaje RBAC y permisos UI
 using System;
 using System.Threading.Tasks;
 using Evvitra.UI.WpfApp.Help;
@@ -14,9 +13,9 @@ using System.Windows.Input;
 namespace Evvitra.UI.WpfApp.ViewModels
 {
     // =========================================================================
-    // MainViewModel — Prompt 6.3 — contexto por permiso (RBAC)
+    // MainViewModel — contexto por permiso (RBAC)
     //
-    // Este ViewModel ahora:
+    // Este ViewModel:
     // - usa ISessionContext para saber quién está logueado;
     // - usa ITenantPermissionEvaluator para decidir qué pantalla navega;
     // - muestra detalles del usuario autenticado.
@@ -38,10 +37,10 @@ namespace Evvitra.UI.WpfApp.ViewModels
         private BaseViewModel? _currentView;
         private string _syncStatus = "Modo offline — sin sincronización reciente";
 
-        // Prompt 12.4.O — estado de la sincronización en segundo plano.
+        // Estado de la sincronización en segundo plano.
         private bool _isSyncing;
 
-        // Prompt 16.3 — Ayuda contextual del shell principal.
+        // Ayuda contextual del shell principal.
         private bool _isHelpOpen;
         public override string HelpTopicId => "general";
 
@@ -68,13 +67,13 @@ namespace Evvitra.UI.WpfApp.ViewModels
             _syncService = syncService;
             _deviceProvisioningService = deviceProvisioningService;
 
-            // Prompt 12.4.O — sincronización manual bajo demanda (ej. desde la barra de estado).
+            // Sincronización manual bajo demanda (ej. desde la barra de estado).
             // Solo habilitado estando autenticado y sin otra sincronización en curso.
             SyncCommand = new AsyncRelayCommand(
                 TriggerBackgroundSyncAsync,
                 () => IsAuthenticated && !IsSyncing && _syncService != null);
 
-            // Prompt 16.3 — Ayuda contextual. El contenido se resuelve fácil: por la clave de manual
+            // Ayuda contextual. El contenido se resuelve fácil: por la clave de manual
             // de la vista actual (BaseViewModel.HelpTopicId), con el catálogo de la app como respaldo.
             ToggleHelpCommand = new RelayCommand(() => IsHelpOpen = !IsHelpOpen);
             CloseHelpCommand  = new RelayCommand(() => IsHelpOpen = false, () => IsHelpOpen);
@@ -96,7 +95,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         /// <summary>Abre la ayuda pública de EVVAVO en modo opcional.</summary>
         public RelayCommand OpenOnlineHelpCommand { get; }
 
-        // ── Prompt 5.2 — Navegación Reactiva con MVVM ──
+        // ── Navegación Reactiva con MVVM ──
         public BaseViewModel? CurrentView
         {
             get => _currentView;
@@ -163,7 +162,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         public bool CanAccessReports      => _permissions.IsGranted("reports.read");
         public bool CanAccessUsers        => _permissions.IsGranted("users.manage");
 
-        /// <summary>Prompt 9.3 — Estado de sincronización y alertas offline mostrado en la barra de estado.</summary>
+        /// <summary>Estado de sincronización y alertas offline mostrado en la barra de estado.</summary>
         public string SyncStatus
         {
             get => _syncStatus;
@@ -171,7 +170,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         }
 
         /// <summary>
-        /// Prompt 12.4.O — true mientras corre la <see cref="Business.Interfaces.Services.ISyncService.SyncAllAsync"/>
+        /// true mientras corre la <see cref="Business.Interfaces.Services.ISyncService.SyncAllAsync"/>
         /// de fondo. La UI lo usa para deshabilitar la sincronización manual y
         /// evitar dos sincronizaciones concurrentes.
         /// </summary>
@@ -197,7 +196,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
             {
                 NotifyNavVisibility();
 
-                // Prompt 12.4.O — tras el login dispara un sync de fondo para no dejar la base
+                // Tras el login dispara un sync de fondo para no dejar la base
                 // local desactualizada.
                 _ = TriggerBackgroundSyncAsync();
 
@@ -228,7 +227,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         }
 
         /// <summary>
-        /// Prompt 12.4.O — sincronización en segundo plano con la nube.
+        /// Sincronización en segundo plano con la nube.
         /// Se dispara automáticamente tras el login (ver <see cref="ShowLogin"/>) y
         /// puede re-dispararse manualmente desde la barra de estado. Tragar la excepción evita que
         /// una falla de red rompa la operación principal.
@@ -260,7 +259,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
 
         private void ShowCashSession()
         {
-            // Prompt 10.2 — Compuerta de navegación: sin permiso de POS no genera panel de cobro.
+            // Compuerta de navegación: sin permiso de POS no genera panel de cobro.
             if (!CanAccessPos) return;
 
             CashSessionViewModel cashSessionVm = new CashSessionViewModel(_cashSessionService);
@@ -275,7 +274,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
 
         public void ShowPos()
         {
-            // Prompt 10.2 — Compuerta de navegación: ruta protegida contra acceso no autorizado.
+            // Compuerta de navegación: ruta protegida contra acceso no autorizado.
             if (!CanAccessPos) return;
 
             SaleViewModel vm = new SaleViewModel(_saleService, _productService);
@@ -294,7 +293,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
 
         public void ShowProductCatalog()
         {
-            // Prompt 10.2 — Compuerta de navegación: evita visibilidad no autorizada.
+            // Compuerta de navegación: evita visibilidad no autorizada.
             if (!CanAccessCatalog) return;
 
             ProductListViewModel vm = BuildProductListViewModel();
@@ -315,7 +314,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
             vm.NewProductRequested += ShowNewProductForm;
             vm.EditProductRequested += ShowEditProductForm;
 
-            // Prompt 6.4.AA — Sistema CRUD de Categorías
+            // Sistema CRUD de Categorías
             vm.CategoriesRequested += ShowCategoryList;
 
             return vm;
@@ -347,7 +346,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
             formVm.InitEditAsync(product);
         }
 
-        // ── Prompt 6.4.AA — Sistema CRUD de Categorías ──
+        // ── Sistema CRUD de Categorías ──
 
         private void ShowCategoryList()
         {
@@ -404,7 +403,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         // ── Panel Dashboard ──
         public void ShowDashboard()
         {
-            // Prompt 10.2 — Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
+            // Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
             if (!CanAccessReports) return;
 
             CurrentView = new DashboardViewModel();
@@ -413,15 +412,15 @@ namespace Evvitra.UI.WpfApp.ViewModels
         // ── Módulo Inventario ──
         public void ShowInventory()
         {
-            // Prompt 10.2 — Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
+            // Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
             if (!CanAccessInventory) return;
 
             InventoryViewModel inventoryVm = new InventoryViewModel(_inventoryService);
 
-            // Prompt 6.4.AD — abre el sub-panel de formulario para un movimiento manual del producto seleccionado.
+            // Abre el sub-panel de formulario para un movimiento manual del producto seleccionado.
             inventoryVm.EntryRequested += (item) => ShowInventoryMovementForm(item, InventoryMovementType.Purchase);
             inventoryVm.AdjustRequested += (item) => ShowInventoryMovementForm(item, InventoryMovementType.Adjustment);
-            // Prompt 6.4.AE — abre el sub-panel de historial para el producto seleccionado.
+            // Abre el sub-panel de historial para el producto seleccionado.
             inventoryVm.HistoryRequested += ShowInventoryMovements;
 
             CurrentView = inventoryVm;
@@ -452,7 +451,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         // ── Reportes y usuarios ──
         public void ShowReports()
         {
-            // Prompt 10.2 — Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
+            // Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
             if (!CanAccessReports) return;
 
             CurrentView = new ReportsViewModel();
@@ -460,7 +459,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
 
         public void ShowUsers()
         {
-            // Prompt 10.2 — Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
+            // Compuerta de navegación: ruta protegida contra acceso no autorizado (403).
             if (!CanAccessUsers) return;
 
             CurrentView = new UsersViewModel();
@@ -473,4 +472,3 @@ namespace Evvitra.UI.WpfApp.ViewModels
         }
     }
 }
-#endregion

@@ -10,7 +10,7 @@ using FluentValidation;
 namespace Evvitra.UI.WpfApp.ViewModels
 {
     // =========================================================================
-    // ProductFormViewModel — Prompt 12.3 — Creación y Edición de Productos con Validación Global
+    // ProductFormViewModel — Creación y Edición de Productos con Validación Global
     // =========================================================================
     public class ProductFormViewModel : BaseViewModel
     {
@@ -57,11 +57,11 @@ namespace Evvitra.UI.WpfApp.ViewModels
         private bool _isActive = true;
         public bool IsActive { get => _isActive; set => SetProperty(ref _isActive, value); }
 
-        // Prompt 6.4.AB — UI reactiva: controla si los formularios deben exigir/solicitar número de serie.
+        // UI reactiva: controla si los formularios deben exigir/solicitar número de serie.
         private bool _requiresSerial;
         public bool RequiresSerial { get => _requiresSerial; set => SetProperty(ref _requiresSerial, value); }
 
-        // Prompt 6.4.AC — Ruta o URL de la imagen del producto.
+        // Ruta o URL de la imagen del producto.
         private string? _imageUrl;
         public string? ImageUrl { get => _imageUrl; set => SetProperty(ref _imageUrl, value); }
 
@@ -85,7 +85,7 @@ namespace Evvitra.UI.WpfApp.ViewModels
         }
 
         /// <summary>
-        /// Indica si hay un mensaje de error/estado con contenido para el usuario — Prompt 12.2.E:
+        /// Indica si hay un mensaje de error/estado con contenido para el usuario:
         /// el ContentControl inferior del formulario debe ocultarse por completo ante un mensaje vacío.
         /// </summary>
         public bool HasStatusMessage => !string.IsNullOrEmpty(_statusMessage);
